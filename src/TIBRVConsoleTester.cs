@@ -52,14 +52,11 @@ namespace TIBRVClient
 
                 tibrvConsoleTester.initializeTester( args );
 
-                // testerType is compared case-sensitively here although parseConfig matched it
-                // with ToUpper, so a config value such as "sender" loads sender settings but then
-                // starts neither mode and the process simply returns.
-                if ( tibrvConsoleTester.testerType.Equals("SENDER") )
+                if ( tibrvConsoleTester.testerType.ToUpper().Equals("SENDER") )
                 {
                     tibrvConsoleTester.startSend();
                 }
-                else if ( tibrvConsoleTester.testerType.Equals("RECEIVER") )
+                else if ( tibrvConsoleTester.testerType.ToUpper().Equals("RECEIVER") )
                 {
                     // startListener returns right after starting the dispatch thread; the process
                     // stays alive only because that foreground thread loops forever.
@@ -100,7 +97,7 @@ namespace TIBRVClient
                 startPath = Application.ExecutablePath;
                 // Strips the executable name to leave its folder; relative config and message
                 // files are resolved against it.
-                startPath = startPath.Substring( 0, startPath.LastIndexOf( "\\" ) );
+                startPath = startPath.Substring( 0, startPath.LastIndexOf( Path.DirectorySeparatorChar ) );
 
                 displayMessage( "Environment Path: " + startPath );
                 parseParameter( args );
@@ -267,7 +264,7 @@ namespace TIBRVClient
                 if( Path.IsPathRooted( argVal[1] ) ) configFileName = argVal[1];
                 else
                 {
-                    configFileName					= startPath + "\\" + argVal[0];
+                    configFileName					= startPath + Path.DirectorySeparatorChar + argVal[0];
                     
                     displayMessage( "Config File: " + configFileName );
                 }
@@ -345,7 +342,7 @@ namespace TIBRVClient
 							{
 								// Relative message files resolve against the current directory,
 								// which parseParameter set to the executable folder.
-								filePathName			= System.Environment.CurrentDirectory + "\\" + fileName;
+								filePathName			= System.Environment.CurrentDirectory + Path.DirectorySeparatorChar + fileName;
 							}
 							if( File.Exists( filePathName ) )
                             {
