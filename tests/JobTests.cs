@@ -69,34 +69,31 @@ namespace TIBRVClient.Tests
 		{
 			BlockingCollection<Message> replies	= Catch( 7603, "EQP.REPLY" );
 			StringBuilder output				= new StringBuilder();
-			using( Process receiver = StartReceiver( 7603, output ) )
+			WithReceiver( 7603, output, () =>
 			{
 				Request( 7603, "EQ01", "M-17" );
 				string reply					= (string)Take( replies ).GetField( "TransactionMessage" ).Value;
 
 				Assert.Contains( "<Message id=\"M-17\"/>", reply );
 				Assert.Contains( "&lt;A 'RCP001'&gt; &lt;A 'TEMP=100'&gt;", reply );
-				Eventually( () => Printed( output ).Contains( "RECV  : PPBODY_REQUEST\tS=7\tF=25" ) && Printed( output ).Contains( "REPLY : PPBODY_REPLY\tS=7\tF=26" ) );
-				Eventually( () => Directory.GetFiles( Path.Combine( folder, "C:\\LogDir\\TIBListener\\EQ01" ) )
-					.Any( file => File.ReadAllText( file ).Contains( "EQ01\t\tCount=1\tMsg=REPLY : PPBODY_REPLY\tS=7\tF=26" ) ) );
-				receiver.Kill();
-			}
+				Assert.True( Eventually( () => Printed( output ).Contains( "RECV  : PPBODY_REQUEST\tS=7\tF=25" ) && Printed( output ).Contains( "REPLY : PPBODY_REPLY\tS=7\tF=26" ) ) );
+				Assert.True( Eventually( () => Directory.GetFiles( Path.Combine( folder, "C:\\LogDir\\TIBListener\\EQ01" ) )
+					.Any( file => File.ReadAllText( file ).Contains( "EQ01\t\tCount=1\tMsg=REPLY : PPBODY_REPLY\tS=7\tF=26" ) ) ) );
+			} );
 		}
 
 		[Fact]
 		public void ReceiverSendsNoReplyForAnEquipmentWithoutRecipe()
 		{
 			BlockingCollection<Message> replies	= Catch( 7604, "EQP.REPLY" );
-			using( Process receiver = StartReceiver( 7604, new StringBuilder() ) )
+			WithReceiver( 7604, new StringBuilder(), () =>
 			{
 				Request( 7604, "EQ09", "UNKNOWN" );
 				Request( 7604, "EQ01", "KNOWN" );
-				string reply					= (string)Take( replies ).GetField( "TransactionMessage" ).Value;
-				receiver.Kill();
 
-				Assert.Contains( "<Message id=\"KNOWN\"/>", reply );
+				Assert.Contains( "<Message id=\"KNOWN\"/>", (string)Take( replies ).GetField( "TransactionMessage" ).Value );
 				Assert.Empty( replies );
-			}
+			} );
 		}
 
 		[Fact]
@@ -216,17 +213,27 @@ namespace TIBRVClient.Tests
 		}
 
 		/// <summary>
-		/// A TRACE receiver for EQ01 on the port, once it listens; its listener log starts empty.
+		/// Runs the test while a TRACE receiver for EQ01 listens on the port, then ends the receiver;
+		/// its listener log starts empty.
 		/// </summary>
-		private static Process StartReceiver( int p_port, StringBuilder p_output )
+		private static void WithReceiver( int p_port, StringBuilder p_output, Action p_test )
 		{
 			string logDir						= Path.Combine( folder, "C:\\LogDir\\TIBListener\\EQ01" );
 			if( Directory.Exists( logDir ) ) Directory.Delete( logDir, true );
 			WriteTester( "receiver" + p_port + ".xml", "<application name=\"\"/>"
 				+ "<tester testerType=\"RECEIVER\" mode=\"TRACE\" subject=\"EQP.REPLY\" mySubject=\"EQP.[EQID].REQUEST\"/>", p_port, "" );
 			Process receiver					= Start( p_output, "receiver" + p_port + ".xml,,1,1,EQ" );
-			Eventually( () => Printed( p_output ).Contains( "TIB/rv Listener Subject" ) );
-			return receiver;
+			try
+			{
+				Eventually( () => Printed( p_output ).Contains( "TIB/rv Listener Subject" ) );
+				p_test();
+			}
+			finally
+			{
+				if( !receiver.HasExited ) receiver.Kill();
+				receiver.WaitForExit();
+				receiver.Dispose();
+			}
 		}
 
 		private static string Printed( StringBuilder p_output )
@@ -234,11 +241,11 @@ namespace TIBRVClient.Tests
 			lock( p_output ) return p_output.ToString();
 		}
 
-		private static void Eventually( Func<bool> p_condition )
+		private static bool Eventually( Func<bool> p_condition )
 		{
 			Stopwatch watch						= Stopwatch.StartNew();
 			while( !p_condition() && watch.Elapsed < wait ) Thread.Sleep( 50 );
-			Assert.True( p_condition() );
+			return p_condition();
 		}
 
 		/// <summary>
