@@ -216,12 +216,16 @@ namespace TIBRVClient
 					{
 						if( model.arrRecipes != null)
 						{
+							// PPID가 일치하는 Recipe가 없으면 null 리턴
 							for( int i=0; i<model.arrRecipes.Count; i++ )
 							{
-								recipe			= (TRecipe)model.arrRecipes[i];
+								TRecipe candidate	= (TRecipe)model.arrRecipes[i];
 								
-								if( p_PPID == recipe.PPID )
+								if( p_PPID == candidate.PPID )
+								{
+									recipe		= candidate;
 									break;
+								}
 							}
 						}
 					}

@@ -83,12 +83,13 @@ namespace TIBRVClient.Tests
 		}
 
 		[Fact]
-		public void ReceiverSendsNoReplyForAnEquipmentWithoutRecipe()
+		public void ReceiverSendsNoReplyWithoutARecipe()
 		{
 			BlockingCollection<Message> replies	= Catch( 7604, "EQP.REPLY" );
 			WithReceiver( 7604, new StringBuilder(), () =>
 			{
 				Request( 7604, "EQ09", "UNKNOWN" );
+				Request( 7604, "EQ01", "UNKNOWN-PPID", "RCP999" );
 				Request( 7604, "EQ01", "KNOWN" );
 
 				Assert.Contains( "<Message id=\"KNOWN\"/>", (string)Take( replies ).GetField( "TransactionMessage" ).Value );
@@ -259,16 +260,16 @@ namespace TIBRVClient.Tests
 		}
 
 		/// <summary>
-		/// Sends the shipped S7F25 request (PPID RCP001) through the program's TIBSender.
+		/// Sends the shipped S7F25 request (PPID RCP001, or the one given) through the program's TIBSender.
 		/// </summary>
-		private static void Request( int p_port, string p_eqpId, string p_messageId )
+		private static void Request( int p_port, string p_eqpId, string p_messageId, string p_ppid = "RCP001" )
 		{
 			TIBSender sender					= new TIBSender();
 			sender.Subject						= "EQP.EQ01.REQUEST";
 			sender.ServiceNo					= p_port.ToString();
 			sender.FieldName					= "TransactionMessage";
 			sender.Open();
-			sender.Send( File.ReadAllText( Path.Combine( folder, "S7F25.xml" ) ).Replace( "[EQID]", p_eqpId ).Replace( "[TID]", p_messageId ).Replace( "[TIME]", "2026-12-13 10:00:00.000" ) );
+			sender.Send( File.ReadAllText( Path.Combine( folder, "S7F25.xml" ) ).Replace( "[EQID]", p_eqpId ).Replace( "[TID]", p_messageId ).Replace( "[TIME]", "2026-12-13 10:00:00.000" ).Replace( "RCP001", p_ppid ) );
 		}
 	}
 }
