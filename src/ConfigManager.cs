@@ -80,10 +80,17 @@ namespace TIBRVClient
 					{
 						if( configManager == null )
 						{
-							configManager = new ConfigManager();
+							ConfigManager instance	= new ConfigManager();
 
-							// 열기
-							configManager.open();
+							// 열기. 다 읽은 뒤에 공개하여 다른 쓰레드가 읽는 중인 테이블을 보지 않게 한다.
+							try
+							{
+								instance.open();
+							}
+							finally
+							{
+								configManager = instance;
+							}
 						}
 					}
 					catch( Exception ex )
