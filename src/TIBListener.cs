@@ -94,8 +94,8 @@ namespace TIBRVClient
                 {
                     try
                     {
-                        // The subject may be a wildcard; a failure here is swallowed, leaving the
-                        // listener without a subscription.
+                        // The subject may be a wildcard; a failure here releases the transport and
+                        // ends in Main's catch.
                         this.m_Listeners = new Listener( m_ListenQueue, m_Transport, subject, null );
                         m_Listeners.MessageReceived += new MessageReceivedEventHandler( OnMessageReceived );
 
@@ -105,6 +105,8 @@ namespace TIBRVClient
                     }
                     catch
                     {
+                        Dispose();
+                        throw;
                     }
                 }
             }

@@ -109,6 +109,10 @@ namespace TIBRVClient.Tests
 
 			WriteTester( "nomode.xml", "<application name=\"\"/><tester testerType=\"RECEIVER\" subject=\"S\" mySubject=\"S\"/>", 7605, "" );
 			Assert.Contains( "Object reference not set to an instance of an object", Run( "nomode.xml,,1,1,EQ" ) );
+
+			// A listener that cannot be made (no such port on the stand-in bus) ends the receiver.
+			WriteTester( "badport.xml", "<application name=\"\"/><tester testerType=\"RECEIVER\" mode=\"\" subject=\"S\" mySubject=\"S\"/>", 70000, "" );
+			Assert.Contains( "Parameter name: port", Run( "badport.xml,,1,1,EQ" ) );
 		}
 
 		[Fact]
