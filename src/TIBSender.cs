@@ -39,7 +39,8 @@ namespace TIBRVClient
         }
 
         /// <summary>
-        /// Returns false on any failure instead of throwing; callers here ignore the result.
+        /// Returns false on any failure instead of throwing, after printing the error; callers here
+        /// ignore the result.
         /// </summary>
         public bool Send( string message )
         {
@@ -67,8 +68,9 @@ namespace TIBRVClient
 
                 return true;
             }
-            catch
+            catch( Exception ex )
             {
+                System.Console.WriteLine( ex.Message );
                 return false;         
             }
         }
@@ -85,11 +87,13 @@ namespace TIBRVClient
                 msg.SendSubject				= subject;						// java의 subject
                 msg.AddField( fieldname, message ); // message(TIBMessage.cpp)의 csMsgFieldName -> "TransactionMessage" java의 msgField
 
-                // Waits up to 10 seconds for a reply; a timeout or any error yields null.
+                // Waits up to 10 seconds for a reply; a timeout or any error yields null, an error
+                // after printing it.
                 replyMessage				= transport.SendRequest( msg, 10.0 );                
             }
-            catch
+            catch( Exception ex )
             {
+                System.Console.WriteLine( ex.Message );
             }
 
             return replyMessage;

@@ -42,6 +42,11 @@ namespace TIBRVClient.Tests
 			}
 			Assert.Empty( sent );
 			Assert.Matches( "^START_TIME=.+\tEND_TIME=.+\tDURATION\\(MIN\\)=0\tAPPNAME=" + appName + "\tEQPID=EQ03\tSEND=3$", Summary( appName ) );
+
+			// A message that cannot be sent (larger than one datagram of the stand-in bus) is reported.
+			WriteTester( "toolarge.xml", "<application name=\"\"/><tester testerType=\"SENDER\" mode=\"\" subject=\"EQP.EQ03.REQUEST\"/>"
+				+ "<condition conditionType=\"COUNT\" interval=\"10\" upto=\"1\"/><message msgType=\"TEXT\" msg=\"" + new string( 'x', 70000 ) + "\"/>", 7601, "" );
+			Assert.Contains( "Message too long", Run( "toolarge.xml,,1,3,EQ" ) );
 		}
 
 		/// <summary>
