@@ -48,7 +48,7 @@ namespace TIBRVClient
             {
                 TIBCO.Rendezvous.Message msg			= new TIBCO.Rendezvous.Message();
                 TIBCO.Rendezvous.Opaque opaque			= new TIBCO.Rendezvous.Opaque();
-                opaque.Value								= new byte[] {byte.Parse("63")};
+                opaque.Value								= new byte[] {63};
 
                 msg.SendSubject				= subject;						// java의 subject
                 msg.AddField( fieldname, message ); // message(TIBMessage.cpp)의 csMsgFieldName -> "TransactionMessage" java의 msgField
@@ -82,7 +82,7 @@ namespace TIBRVClient
             {
                 TIBCO.Rendezvous.Message msg			= new TIBCO.Rendezvous.Message();
                 TIBCO.Rendezvous.Opaque opaque			= new TIBCO.Rendezvous.Opaque();
-                opaque.Value							= new byte[] {byte.Parse("63")};
+                opaque.Value							= new byte[] {63};
 
                 msg.SendSubject				= subject;						// java의 subject
                 msg.AddField( fieldname, message ); // message(TIBMessage.cpp)의 csMsgFieldName -> "TransactionMessage" java의 msgField
