@@ -36,7 +36,7 @@ namespace TIBRVClient
             tibLogger					= LogExecuter.getLogExecuter();
         
             // Logs roll daily with 10 MB files; all instances share the single "TIBSender" logger.
-            tibLogger.open( "TIBSender", p_logDir, (short)LogLevel.DEBUG, (short)FileCycle.BY_DAY, (long)10*1024*1024, 1024, 30, (short)2 );
+            tibLogger.open( "TIBSender", p_logDir, (short)LogLevel.DEBUG, (short)FileCycle.BY_DAY, 10*1024*1024, 1024, 30, 2 );
         }
 
 
