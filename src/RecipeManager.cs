@@ -72,7 +72,7 @@ namespace TIBRVClient
             string ppId						= "";
             SECSMessage secMsg				= new SECSMessage();
             
-            switch ( Convert.ToString( p_streamNo ) )
+            switch ( p_streamNo )
             {
                 case "7":
                     switch ( p_functionNo )
