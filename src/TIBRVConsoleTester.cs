@@ -148,7 +148,7 @@ namespace TIBRVClient
                 }
 
                 // Tibrv 메시지 정보 Update
-                string messageId					= string.Format( "{0}", count );
+                string messageId					= count.ToString();
                 // [TID] becomes the 1-based send sequence number, so the third message carries
                 // "3".
                 string messageTime					= sendMessage.Replace( "[TIME]", puretime ).Replace( "[TID]", messageId );
